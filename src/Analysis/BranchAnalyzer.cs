@@ -439,14 +439,13 @@ public static class BranchAnalyzer
                 }
             }
 
-            // First-argument type (works for Ok(dto), Created(uri, dto), etc.).
+            // The payload is the value argument, the last one: Ok(dto), Created(uri, dto),
+            // CreatedAtAction(name, values, dto). StatusCode(code) with the code alone has none.
             string? typeName = null;
             var argList = node.ArgumentList.Arguments;
-            if (argList.Count > 0)
+            if (argList.Count > (method.Name == "StatusCode" ? 1 : 0))
             {
-                // The first argument's type is used as the payload type, so for Created(uri, dto)
-                // this records the uri's type, not the dto's.
-                typeName = _model.GetTypeInfo(argList[0].Expression).Type?.ToDisplayString();
+                typeName = _model.GetTypeInfo(argList[^1].Expression).Type?.ToDisplayString();
             }
 
             return new ResponseTypeNode

@@ -185,13 +185,15 @@ public static class ControllerAnalyzer
 
         foreach (var attr in AttributeHelpers.GetAttributes(method, "Microsoft.AspNetCore.Mvc.ProducesResponseTypeAttribute"))
         {
-            var statusCode = AttributeHelpers.GetFirstLiteralIntArg(attr);
+            // The (int) form carries the status first; the (Type, int) form carries it second.
+            var statusCode = AttributeHelpers.GetFirstLiteralIntArg(attr)
+                ?? (attr.ConstructorArguments.Length > 1 ? attr.ConstructorArguments[1].Value as int? : null);
             // The generic form ProducesResponseType<T> carries the type as a type argument; the
-            // non-generic form carries it in the named Type argument, which may be absent and then
-            // yields null.
+            // non-generic form carries it in the named Type argument or as constructor argument 0,
+            // and yields null when neither is present.
             string? type = attr.AttributeClass?.IsGenericType == true && attr.AttributeClass.TypeArguments.Length > 0
                 ? attr.AttributeClass.TypeArguments[0].ToDisplayString()
-                : (attr.NamedArguments.FirstOrDefault(kv => kv.Key == "Type").Value.Value as ITypeSymbol)?.ToDisplayString();
+                : ((attr.NamedArguments.FirstOrDefault(kv => kv.Key == "Type").Value.Value ?? attr.ConstructorArguments.FirstOrDefault().Value) as ITypeSymbol)?.ToDisplayString();
 
             action.ResponseTypes.Add(new ResponseTypeNode
             {

@@ -326,11 +326,11 @@ public static class DotnetSdkResolver
                     .FirstOrDefault();
 
             case RollForwardPolicy.LatestFeature:
-                // Any band at or above the requested one is allowed. Because the whole patch is
-                // compared, the band alone cannot cause a lower patch to be rejected within the
-                // same band.
+                // Any band at or above the requested one is allowed, but within the requested band
+                // the patch must not be lower: a request for 10.0.405 rejects 10.0.401. Comparing
+                // the whole patch covers both, since a higher band always has a higher patch.
                 return Candidates()
-                    .Where(s => SameMajor(s) && s.FeatureBand >= requestedFeatureBand)
+                    .Where(s => SameMajor(s) && s.Patch >= requirement.Patch)
                     .OrderByDescending(s => s.FeatureBand)
                     .ThenByDescending(s => s.Patch)
                     .FirstOrDefault();

@@ -162,7 +162,9 @@ public static class MinimalApiAnalyzer
         else
         {
             var symbolInfo = semanticModel.GetSymbolInfo(handlerExpr);
-            if (symbolInfo.Symbol is IMethodSymbol method)
+            // A method group converted to System.Delegate binds to no symbol; its method is then
+            // the single candidate.
+            if ((symbolInfo.Symbol ?? (symbolInfo.CandidateSymbols is [var only] ? only : null)) is IMethodSymbol method)
             {
                 handlerMethod = method;
                 node.HandlerDescription = $"method-group:{method.ContainingType?.ToDisplayString()}.{method.Name}";

@@ -165,9 +165,9 @@ public static class ParameterBindingAnalyzer
 
     private static bool IsSimpleType(ITypeSymbol type)
     {
-        var unwrapped = type;
-        // Nullable value types such as int? are unwrapped so that they classify like their
-        // underlying type.
+        // Nullable value types such as int? are unwrapped, and nullable reference annotations such
+        // as string? dropped, so that they classify like their underlying type.
+        var unwrapped = type.WithNullableAnnotation(NullableAnnotation.NotAnnotated);
         if (unwrapped is INamedTypeSymbol named && named.OriginalDefinition?.SpecialType == SpecialType.System_Nullable_T)
         {
             unwrapped = named.TypeArguments[0];

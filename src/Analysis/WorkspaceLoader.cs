@@ -40,7 +40,7 @@ public static class WorkspaceLoader
         if (pinned != null)
         {
             MSBuildLocator.RegisterMSBuildPath(pinned.SdkPath);
-            DiagnosticLogger.Info($"Registered pinned MSBuild toolset: SDK {pinned.SdkVersion} at {pinned.SdkPath}" + (pinned.GlobalJsonPath != null ? $" (from {pinned.GlobalJsonPath})" : " (--sdk override)"), context: "WorkspaceLoader");
+            DiagnosticLogger.Info($"Registered pinned MSBuild toolset: SDK {pinned.SdkVersion} at {pinned.SdkPath}" + (pinned.GlobalJsonPath != null ? $" (from {pinned.GlobalJsonPath})" : " (--sdk override)"), "WorkspaceLoader");
             _msbuildRegistered = true;
             return;
         }
@@ -59,7 +59,7 @@ public static class WorkspaceLoader
         // Picks the highest version, e.g. 8.0.100 wins over 6.0.400.
         var instance = instances.OrderByDescending(i => i.Version).First();
         MSBuildLocator.RegisterInstance(instance);
-        DiagnosticLogger.Info($"Registered MSBuild instance: {instance.Name} {instance.Version} at {instance.MSBuildPath}", context: "WorkspaceLoader");
+        DiagnosticLogger.Info($"Registered MSBuild instance: {instance.Name} {instance.Version} at {instance.MSBuildPath}", "WorkspaceLoader");
         _msbuildRegistered = true;
     }
 
@@ -78,7 +78,7 @@ public static class WorkspaceLoader
         {
             // Workspace diagnostics are logged as warnings rather than failing the whole parse,
             // since partial results are preferred over aborting.
-            DiagnosticLogger.Warn($"Workspace diagnostic ({e.Diagnostic.Kind}): {e.Diagnostic.Message}", context: "WorkspaceLoader");
+            DiagnosticLogger.Warn($"Workspace diagnostic ({e.Diagnostic.Kind}): {e.Diagnostic.Message}", "WorkspaceLoader");
         };
 
         Project project;
@@ -173,7 +173,7 @@ public static class WorkspaceLoader
         }
         catch (Exception ex)
         {
-            DiagnosticLogger.Warn($"Could not read target framework(s)/Sdk from '{csprojPath}': {ex.Message}", context: "WorkspaceLoader");
+            DiagnosticLogger.Warn($"Could not read target framework(s)/Sdk from '{csprojPath}': {ex.Message}", "WorkspaceLoader");
             return (new List<string>(), null);
         }
     }

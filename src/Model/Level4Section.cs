@@ -225,3 +225,31 @@ public sealed class PipelineSection
     [JsonPropertyName("middleware")] public List<PipelineComponent> Middleware { get; set; } = new();
     [JsonPropertyName("filters")] public List<PipelineComponent> Filters { get; set; } = new();
 }
+
+/// <summary>
+/// A middleware class or registration, or a filter class or filter attribute, with where it
+/// applies.
+/// </summary>
+public sealed class PipelineComponent
+{
+    [JsonPropertyName("kind")] public string Kind { get; set; } = null!;
+    [JsonPropertyName("typeName")] public string? TypeName { get; set; }
+    [JsonPropertyName("appliesTo")] public string? AppliesTo { get; set; }
+    [JsonPropertyName("filePath")] public string? FilePath { get; set; }
+    [JsonPropertyName("lineNumber")] public int? LineNumber { get; set; }
+    [JsonPropertyName("evidence")] public EvidenceInfo Evidence { get; set; } = EvidenceInfo.Symbol("high");
+}
+
+/// <summary>
+/// One place where input is validated: a guard clause, a validation attribute, a
+/// FluentValidation validator, a null check or a <c>ModelState.IsValid</c> read.
+/// </summary>
+public sealed class ValidationFlowEntry
+{
+    [JsonPropertyName("owner")] public string Owner { get; set; } = null!;
+    [JsonPropertyName("kind")] public string Kind { get; set; } = null!;
+    [JsonPropertyName("detail")] public string? Detail { get; set; }
+    [JsonPropertyName("filePath")] public string? FilePath { get; set; }
+    [JsonPropertyName("lineNumber")] public int? LineNumber { get; set; }
+    [JsonPropertyName("evidence")] public EvidenceInfo Evidence { get; set; } = EvidenceInfo.Syntax("medium");
+}

@@ -88,6 +88,113 @@ public sealed class PropertyMappingEntry
     public string? SourceExpression { get; set; }
 }
 
+// ─── Advanced paths ───────────────────────────────────────────────────────
+
+public sealed class PathEntry
+{
+    /// <summary>success | not-found | validation-failure | authorization-failure | exception | early-return</summary>
+    [JsonPropertyName("pathType")]
+    public string PathType { get; set; } = null!;
+
+    /// <summary>detected | inferred</summary>
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = null!;
+
+    [JsonPropertyName("filePath")]
+    public string? FilePath { get; set; }
+
+    [JsonPropertyName("lineNumber")]
+    public int? LineNumber { get; set; }
+
+    [JsonPropertyName("detail")]
+    public string? Detail { get; set; }
+}
+
+// ─── External service calls ───────────────────────────────────────────────
+
+public sealed class ExternalServiceCallEntry
+{
+    [JsonPropertyName("owner")]
+    public string? Owner { get; set; }
+
+    /// <summary>HttpClient | IHttpClientFactory</summary>
+    [JsonPropertyName("clientType")]
+    public string ClientType { get; set; } = null!;
+
+    /// <summary>The called method's display string, which is also its call-graph node id.</summary>
+    [JsonPropertyName("targetSymbol")]
+    public string? TargetSymbol { get; set; }
+
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("httpMethod")]
+    public string? HttpMethod { get; set; }
+
+    [JsonPropertyName("filePath")]
+    public string FilePath { get; set; } = null!;
+
+    [JsonPropertyName("lineNumber")]
+    public int LineNumber { get; set; }
+
+    [JsonPropertyName("evidence")]
+    public EvidenceInfo Evidence { get; set; } = EvidenceInfo.Symbol("high");
+}
+
+// ─── Event flow (MediatR) ─────────────────────────────────────────────────
+
+public sealed class EventFlowEntry
+{
+    [JsonPropertyName("owner")]
+    public string? Owner { get; set; }
+
+    /// <summary>send | publish | handler-declaration</summary>
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = null!;
+
+    [JsonPropertyName("messageType")]
+    public string? MessageType { get; set; }
+
+    [JsonPropertyName("targetSymbol")]
+    public string? TargetSymbol { get; set; }
+
+    [JsonPropertyName("filePath")]
+    public string? FilePath { get; set; }
+
+    [JsonPropertyName("lineNumber")]
+    public int? LineNumber { get; set; }
+
+    [JsonPropertyName("evidence")]
+    public EvidenceInfo Evidence { get; set; } = EvidenceInfo.Symbol("high");
+}
+
+// ─── Configuration dependencies ───────────────────────────────────────────
+
+public sealed class ConfigDependencyEntry
+{
+    [JsonPropertyName("owner")]
+    public string? Owner { get; set; }
+
+    /// <summary>iconfiguration-indexer | iconfiguration-getsection | environment-variable | ioptions-injection</summary>
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = null!;
+
+    [JsonPropertyName("key")]
+    public string? Key { get; set; }
+
+    [JsonPropertyName("optionsType")]
+    public string? OptionsType { get; set; }
+
+    [JsonPropertyName("filePath")]
+    public string? FilePath { get; set; }
+
+    [JsonPropertyName("lineNumber")]
+    public int? LineNumber { get; set; }
+
+    [JsonPropertyName("evidence")]
+    public EvidenceInfo Evidence { get; set; } = EvidenceInfo.Symbol("high");
+}
+
 // ─── Symbol / service dependency graph ────────────────────────────────────
 
 public sealed class SymbolDependencyGraph
@@ -101,4 +208,35 @@ public sealed class SymbolDependencyGraph
 
     [JsonPropertyName("edges")]
     public List<SymbolGraphEdge> Edges { get; set; } = [];
+}
+
+public sealed class SymbolGraphNode
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = null!;
+
+    /// <summary>type | method | project</summary>
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = null!;
+
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("project")]
+    public string? Project { get; set; }
+}
+
+public sealed class SymbolGraphEdge
+{
+    [JsonPropertyName("from")]
+    public string From { get; set; } = null!;
+
+    [JsonPropertyName("to")]
+    public string To { get; set; } = null!;
+
+    [JsonPropertyName("relationshipType")]
+    public string RelationshipType { get; set; } = null!;
+
+    [JsonPropertyName("evidence")]
+    public EvidenceInfo? Evidence { get; set; }
 }

@@ -70,7 +70,7 @@ public static class CallGraphBuilder
             // The display string is the node id, so overloads differing only in parameters stay
             // distinct, but symbols from different compilations that print the same collapse into
             // one node.
-            var id = method.ToDisplayString();
+            var id = MethodId(method);
             if (nodesById.TryGetValue(id, out var existing))
             {
                 if (isEntryPoint)
@@ -194,7 +194,7 @@ public static class CallGraphBuilder
                     {
                         // Every edge from one call site carries the full candidate list, so with
                         // three implementations the same list appears on three edges.
-                        var implementationIds = implementations.Select(i => i.ToDisplayString()).ToList();
+                        var implementationIds = implementations.Select(MethodId).ToList();
                         foreach (var impl in implementations)
                         {
                             var calleeId = EnsureNode(impl, isEntryPoint: false);
@@ -286,7 +286,7 @@ public static class CallGraphBuilder
         // last one enumerated.
         foreach (var method in visited)
         {
-            var key = method.ToDisplayString();
+            var key = MethodId(method);
             reachableMethods[key] = method;
         }
 
@@ -296,6 +296,17 @@ public static class CallGraphBuilder
             Edges = edges,
         };
         return (graph, entryIdsByOwner, reachableMethods);
+    }
+
+    /// <summary>
+    /// The node id of a method: its display string. Every anonymous function prints as
+    /// "lambda expression", so its id also carries its file and line to keep one node per lambda.
+    /// </summary>
+    internal static string MethodId(IMethodSymbol method)
+    {
+        if (method.MethodKind != MethodKind.AnonymousFunction) return method.ToDisplayString();
+        var span = method.Locations.FirstOrDefault()?.GetLineSpan();
+        return $"{method.ToDisplayString()}@{span?.Path}:{span?.StartLinePosition.Line + 1}";
     }
 
     /// <summary>

@@ -78,7 +78,7 @@ public static class ControlFlowAnalyzer
     /// tracked so that a <c>return</c> or <c>throw</c> nested deeper
     /// than the body's own block counts as an early exit.
     /// </summary>
-    private sealed class Walker : CodeSyntax.CSharpSyntaxWalker
+    private sealed class Walker : Microsoft.CodeAnalysis.CSharp.CSharpSyntaxWalker
     {
         public List<LoopNode> Loops { get; } = [];
         public List<SwitchExpressionNode> SwitchExpressions { get; } = [];

@@ -92,11 +92,14 @@ public static class EntryPointDiscovery
                 // Resolve the handler delegate (lambda or method group) to a method symbol.
                 // The non-literal owner key keeps OwnerKey resolvable as a dictionary key
                 // while still distinguishing the handler from other Minimal-API handlers.
+                // A method group converted to System.Delegate binds to no symbol, only to its
+                // method as the single candidate.
                 var handlerExpr = args[1].Expression;
+                var handlerInfo = model.GetSymbolInfo(handlerExpr);
                 IMethodSymbol? handler =
                     handlerExpr is ParenthesizedLambdaExpressionSyntax or SimpleLambdaExpressionSyntax
-                                 ? model.GetSymbolInfo(handlerExpr).Symbol as IMethodSymbol
-                                 : model.GetSymbolInfo(handlerExpr).Symbol as IMethodSymbol;
+                                 ? handlerInfo.Symbol as IMethodSymbol
+                                 : (handlerInfo.Symbol ?? (handlerInfo.CandidateSymbols is [var only] ? only : null)) as IMethodSymbol;
 
                 // Handlers that cannot be resolved to a method symbol, such as delegate-typed
                 // variables, are skipped.

@@ -34,15 +34,15 @@ public static class EndToEndFlowBuilder
 
         var nodesById = callGraph.Nodes.ToDictionary(n => n.Id, StringComparer.Ordinal);
 
-        // These sets hold the Owner values of calls and events, and are matched against node ids
-        // below, so tagging only works where Owner equals a method id.
+        // These sets hold the methods that the calls and events invoke (TargetSymbol), which are
+        // the ids of those callees' nodes, so a flow is tagged when it reaches such a node.
         var externalOwnersByMethod = new HashSet<string>(externalCalls
-            .Where(c => c.Owner is not null)
-            .Select(c => c.Owner!), StringComparer.Ordinal);
+            .Where(c => c.TargetSymbol is not null)
+            .Select(c => c.TargetSymbol!), StringComparer.Ordinal);
 
         var eventOwnersByMethod = new HashSet<string>(eventFlow
-            .Where(e => e.Owner is not null)
-            .Select(e => e.Owner!), StringComparer.Ordinal);
+            .Where(e => e.TargetSymbol is not null)
+            .Select(e => e.TargetSymbol!), StringComparer.Ordinal);
 
         var result = new List<EndToEndFlow>();
 

@@ -1,3 +1,4 @@
+using Microsoft.CodeAnalysis;
 using System.Collections.Generic;
 using RoslynAstCli.Analysis.Level4;
 using RoslynAstCli.Model;
