@@ -36,11 +36,11 @@ public static class EndToEndFlowBuilder
 
         // These sets hold the methods that the calls and events invoke (TargetSymbol), which are
         // the ids of those callees' nodes, so a flow is tagged when it reaches such a node.
-        var externalOwnersByMethod = new HashSet<string>(externalCalls
+        var externalCallTargets = new HashSet<string>(externalCalls
             .Where(c => c.TargetSymbol is not null)
             .Select(c => c.TargetSymbol!), StringComparer.Ordinal);
 
-        var eventOwnersByMethod = new HashSet<string>(eventFlow
+        var eventTargets = new HashSet<string>(eventFlow
             .Where(e => e.TargetSymbol is not null)
             .Select(e => e.TargetSymbol!), StringComparer.Ordinal);
 
@@ -90,8 +90,8 @@ public static class EndToEndFlowBuilder
             // Relationship types start as the distinct invocation kinds of the traversed edges,
             // then gain the two synthetic tags.
             var relationshipTypes = new List<string>(flowEdges.Select(e => e.InvocationKind).Distinct(StringComparer.Ordinal));
-            if (flowNodes.Any(n => externalOwnersByMethod.Contains(n.Id))) relationshipTypes.Add("external-http");
-            if (flowNodes.Any(n => eventOwnersByMethod.Contains(n.Id))) relationshipTypes.Add("publishes-event");
+            if (flowNodes.Any(n => externalCallTargets.Contains(n.Id))) relationshipTypes.Add("external-http");
+            if (flowNodes.Any(n => eventTargets.Contains(n.Id))) relationshipTypes.Add("publishes-event");
             result.Add(new EndToEndFlow
             {
                 FlowId = $"flow:{owner}",
