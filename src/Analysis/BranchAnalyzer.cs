@@ -86,6 +86,10 @@ public static class BranchAnalyzer
             };
             _result.Branches.Add(branch);
 
+            // The condition is visited first, so a service call inside it, such as
+            // "if (!await _svc.ExistsAsync(id))", is recorded before the correlation below.
+            Visit(node.Condition);
+
             // Correlate: if a service invocation sits on the if's line or just before it, tie it
             // to the response emitted by the immediate return inside this branch.
             var guardedService = FindPrecedingOrContainedServiceInvocation(node);
@@ -119,8 +123,9 @@ public static class BranchAnalyzer
             }
 
             // The branch entries are added before recursing, so an outer if precedes the branches
-            // nested inside it in _result.Branches.
-            base.VisitIfStatement(node);
+            // nested inside it in _result.Branches. The condition was visited above.
+            Visit(node.Statement);
+            Visit(node.Else);
         }
 
         public override void VisitSwitchSection(SwitchSectionSyntax node)
@@ -400,8 +405,9 @@ public static class BranchAnalyzer
 
             // ControllerBase helpers (Ok/NotFound/...) and Microsoft.AspNetCore.Http.Results.*
             // / TypedResults.* both resolve here.
-            var isControllerBase = AttributeHelpers.IsOrDerivesFrom(containing, "Microsoft.AspNetCore.Mvc.ControllerBase")
-                || AttributeHelpers.IsOrDerivesFrom(containing, "Microsoft.AspNetCore.Mvc.Controller");
+            // The helper must be declared on ControllerBase or Controller themselves, so a
+            // controller's own methods, such as a private mapper, are not taken for responses.
+            var isControllerBase = containing.ToDisplayString() is "Microsoft.AspNetCore.Mvc.ControllerBase" or "Microsoft.AspNetCore.Mvc.Controller";
             var isMinimalResultsStatic = containing.ToDisplayString() is "Microsoft.AspNetCore.Http.Results" or "Microsoft.AspNetCore.Http.TypedResults";
             if (!isControllerBase && !isMinimalResultsStatic)
             {

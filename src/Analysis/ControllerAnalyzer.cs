@@ -300,7 +300,7 @@ public static class ControllerAnalyzer
 
         // AllowAnonymous overrides any Authorize on the same symbol or inherited from the
         // controller, but the collected policies and roles are kept.
-        if (AttributeHelpers.HasAttribute(symbol, "Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute"))
+        if (inherited?.AllowAnonymous == true || AttributeHelpers.HasAttribute(symbol, "Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute"))
         {
             info.AllowAnonymous = true;
             info.RequiresAuthorization = false;

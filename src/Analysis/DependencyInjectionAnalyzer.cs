@@ -72,9 +72,9 @@ public static class DependencyInjectionAnalyzer
                         ? ResolveTypeOfArgument(invocation.ArgumentList.Arguments[1].Expression, semanticModel)
                         : serviceType;
 
-                    // Determined only by the service type, so a resolved service with an
-                    // unresolved implementation still counts as statically determined.
-                    bool staticallyDetermined = serviceType is not null;
+                    // Determined only when both types resolve; a factory or instance as the second
+                    // argument leaves the implementation unknown.
+                    bool staticallyDetermined = serviceType is not null && implType is not null;
                     registrations.Add(new DependencyRegistrationNode
                     {
                         ServiceType = serviceType,

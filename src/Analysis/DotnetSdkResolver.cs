@@ -27,9 +27,11 @@ public static class DotnetSdkResolver
     public static string? FindDotnetExecutable(IDictionary<string, string>? env = null)
     {
         // With no dictionary passed in, the live process environment is copied once, so every
-        // lookup below reads the same snapshot.
+        // lookup below reads the same snapshot. Names are case-insensitive on Windows, where the
+        // search path is often stored as "Path".
         env ??= Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
-            .ToDictionary(e => (string)e.Key, e => (string)e.Value!);
+            .ToDictionary(e => (string)e.Key, e => (string)e.Value!,
+                OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
         var dotnetBinaryName = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
 

@@ -118,7 +118,7 @@ public static class ModelAnalyzer
     }
 
     /// <summary>
-    /// Cuts a type display name at its first generic argument list and resolves the remainder via the shared compilation.
+    /// Turns a type display name into its metadata name and resolves it via the shared compilation.
     /// </summary>
     private static (string? fqn, INamedTypeSymbol? symbol) ResolveLeafSymbol(string? displayName, Compilation compilation)
     {
@@ -127,17 +127,31 @@ public static class ModelAnalyzer
             return (null, null);
         }
 
-        // Only the outer type is kept; for "List<Order>" this resolves "List", which fails
-        // metadata lookup, so the element type is never tracked.
-        var leaf = StripGenericArity(displayName);
+        // Only the outer type is kept; "List<Order>" resolves "List`1", which is not a source
+        // type, so the element type is never tracked.
+        var leaf = ToMetadataName(displayName);
         var symbol = compilation.GetTypeByMetadataName(leaf);
         return symbol is null ? (null, null) : (symbol.ToDisplayString(), symbol);
     }
 
-    private static string StripGenericArity(string displayName)
+    /// <summary>
+    /// Drops a nullable marker and replaces a generic argument list with its arity, so
+    /// "Ns.Page<Ns.Book>?" becomes "Ns.Page`1".
+    /// </summary>
+    internal static string ToMetadataName(string displayName)
     {
+        displayName = displayName.TrimEnd('?');
         var angle = displayName.IndexOf('<');
-        return angle < 0 ? displayName : displayName[..angle];
+        if (angle < 0) return displayName;
+
+        int depth = 0, arity = 1;
+        foreach (var c in displayName[angle..])
+        {
+            if (c == '<') depth++;
+            else if (c == '>') depth--;
+            else if (c == ',' && depth == 1) arity++;
+        }
+        return $"{displayName[..angle]}`{arity}";
     }
 
     private static bool IsUserModelCandidate(INamedTypeSymbol symbol)

@@ -24,11 +24,11 @@ public static class RouteHelper
         var controllerRoute = ReplaceTokens(controllerPrefix, routeControllerName, actionName);
         var actionRoute = ReplaceTokens(actionTemplate, routeControllerName, actionName);
 
-        // An action template that starts with "/" is absolute and ignores the controller prefix. A
-        // template starting with "~/" does not take this path.
-        if (actionRoute is not null && actionRoute.StartsWith('/'))
+        // An action template that starts with "/" or "~/" is absolute and ignores the controller
+        // prefix.
+        if (actionRoute is not null && (actionRoute.StartsWith('/') || actionRoute.StartsWith("~/")))
         {
-            return Normalize(actionRoute);
+            return Normalize(actionRoute.TrimStart('~'));
         }
 
         // Null means no route attribute was present at either level. An empty template is
@@ -81,7 +81,7 @@ public static class RouteHelper
 
     /// <summary>Matches {name}, {name:constraint}, {name:constraint=default}, catch-all {*name}, and optional {name?}.</summary>
     private static readonly Regex RouteParamRegex = new(
-        @"\{(?<catchall>\*{1,2})?(?<name>[A-Za-z_][A-Za-z0-9_]*)(?::(?<constraint>[^=}]+))?(?:=(?<default>[^}]*))?\??\}",
+        @"\{(?<catchall>\*{1,2})?(?<name>[A-Za-z_][A-Za-z0-9_]*)(?::(?<constraint>[^=}]+?))?(?:=(?<default>[^}]*))?\??\}",
         RegexOptions.Compiled);
 
     private static string? ReplaceTokens(string? template, string controllerName, string actionName)

@@ -419,17 +419,12 @@ public static class ServiceAnalyzer
             }
             else if (member is INamedTypeSymbol type)
             {
-                // Metadata-only types are skipped, but the loop below still reaches their nested
-                // types.
+                // Metadata-only types are skipped with their nested types; the nested types of a
+                // source type are collected at every depth.
                 if (!type.DeclaringSyntaxReferences.IsEmpty)
-                    result.Add(type);
-
-                foreach (var nested in type.GetTypeMembers())
                 {
-                    // Nested types are added without the source check and without recursion, so
-                    // types nested two or more levels deep are missed. A nested type declared in
-                    // referenced metadata can also be added.
-                    result.Add(nested);
+                    result.Add(type);
+                    CollectNamedTypes(type, result);
                 }
             }
         }

@@ -43,6 +43,14 @@ public class Level3Tests(SampleFixture sample)
         Assert.Contains(sample.Action("Delete").Exceptions, e => e is { Kind: "throw", ExceptionType: "System.UnauthorizedAccessException" });
         Assert.Equal(["try", "catch", "finally"], sample.Action("Create").Branches.Select(b => b.Kind).Where(k => k is "try" or "catch" or "finally"));
         Assert.Equal(["switch-case", "switch-default"], sample.Action("Delete").Branches.Select(b => b.Kind).Where(k => k.StartsWith("switch")));
+
+        // "~/" is absolute, "?" is no part of the constraint, the guard's own condition calls the
+        // service, and the private ToPage mapper is no response.
+        var shelf = sample.Action("Shelf");
+        Assert.Equal("/shelves/{id:int?}", shelf.Route);
+        Assert.Equal("int", Assert.Single(shelf.RouteParameters).Constraint);
+        Assert.Equal("_books.ExistsAsync", Assert.Single(shelf.ServiceBranches).GuardedInvocation.Expression);
+        Assert.Equal([404, 200, 401, 403], shelf.ResponseTypes.Select(r => r.StatusCode));
     }
 
     [Fact]
@@ -158,6 +166,10 @@ public class Level3Tests(SampleFixture sample)
 
         var book = Assert.Single(sample.Payload.Models, m => m.Name == "Book");
         Assert.Contains("Shop.Core.IRepository<Shop.Core.Book>", book.UsedAsRepositoryEntityIn);
+
+        // A generic response type and a nullable body type are models too.
+        Assert.Contains("Shop.Web.BooksController.Shelf", Assert.Single(sample.Payload.Models, m => m.FullyQualifiedName == "Shop.Core.Page<T>").UsedAsResponseIn);
+        Assert.Contains("Shop.Web.BooksController.Shelf", Assert.Single(sample.Payload.Models, m => m.Name == "ShelfQuery").UsedAsBodyIn);
     }
 
     [Fact]

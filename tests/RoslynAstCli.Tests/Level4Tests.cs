@@ -70,6 +70,7 @@ public class Level4Tests(SampleFixture sample)
 
         Assert.Contains(entries, v => v is { Owner: "Shop.Web.BooksController.Get", Kind: "guard-clause", Detail: "guards result of _books.GetAsync" });
         Assert.Contains(entries, v => v is { Owner: "Shop.Core.CreateBookRequest", Kind: "validation-attribute", Detail: "Title: [RequiredAttribute]" });
+        Assert.Contains(entries, v => v is { Owner: "Shop.Core.Page<T>", Kind: "validation-attribute", Detail: "Size: [RangeAttribute]" });
         Assert.Contains(entries, v => v is { Kind: "fluent-validator", Detail: "Shop.Core.CreateBookRequestValidator" });
         Assert.Contains(entries, v => v is { Owner: "Shop.Web.BooksController.Create", Kind: "null-check", Detail: "parameter 'request' checked against null" });
         Assert.Contains(entries, v => v is { Owner: "Shop.Web.BooksController.Create", Kind: "model-state-check" });

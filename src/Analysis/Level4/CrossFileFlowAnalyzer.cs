@@ -141,11 +141,10 @@ public static class CrossFileFlowAnalyzer
         // name. Find the named-type symbol whenever possible to resolve its
         // declaring project.
         var leaf = displayName.Split('<')[0];
-        // Linear scan over every type per lookup; the second test matches on the part before '<',
-        // so "Repo<T>" and "Repo<int>" both resolve to the same type, and the first match wins.
-        var sym = index.AllTypes.FirstOrDefault(t =>
-            t.ToDisplayString() == displayName ||
-            t.ToDisplayString().Split('<')[0] == leaf);
+        // Linear scan over every type per lookup; an exact match wins, else the part before '<'
+        // is matched, so "Repo<T>" and "Repo<int>" both resolve to the same type.
+        var sym = index.AllTypes.FirstOrDefault(t => t.ToDisplayString() == displayName)
+            ?? index.AllTypes.FirstOrDefault(t => t.ToDisplayString().Split('<')[0] == leaf);
 
         if (sym is null) return null;
         // Uses only the first declaration, so a partial type spread over projects resolves to

@@ -54,15 +54,11 @@ public sealed class SymbolIndex
             {
                 // Only types declared in source are kept; types from referenced assemblies are
                 // excluded.
+                // Nested types are collected at every depth below a source type.
                 if (!type.DeclaringSyntaxReferences.IsEmpty)
-                    result.Add(type);
-
-                // Only one level of nesting is collected; a type nested inside a nested type is
-                // not added.
-                foreach (var nested in type.GetTypeMembers())
                 {
-                    if (!nested.DeclaringSyntaxReferences.IsEmpty)
-                        result.Add(nested);
+                    result.Add(type);
+                    CollectNamedTypes(type, result);
                 }
             }
         }

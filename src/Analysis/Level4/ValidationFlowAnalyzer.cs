@@ -87,9 +87,9 @@ public static class ValidationFlowAnalyzer
         {
             if (model.FullyQualifiedName is null) continue;
 
-            // Generic names are cut at the first '<' because metadata lookup expects the open type
-            // name. For example, "Ns.Page<T>" becomes "Ns.Page".
-            var symbol = compilation.GetTypeByMetadataName(model.FullyQualifiedName.Split('<')[0]);
+            // Metadata lookup expects the open type name with its arity, so "Ns.Page<T>" becomes
+            // "Ns.Page`1".
+            var symbol = compilation.GetTypeByMetadataName(ModelAnalyzer.ToMetadataName(model.FullyQualifiedName));
             // Models that the entry compilation cannot resolve are skipped without any warning.
             if (symbol is null) continue;
 

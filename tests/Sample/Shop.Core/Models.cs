@@ -23,6 +23,18 @@ public class CreateBookRequest
     public decimal Price { get; set; }
 }
 
+public class Page<T>
+{
+    public List<T> Items { get; set; } = new();
+    [Range(1, 100)]
+    public int Size { get; set; }
+}
+
+public class ShelfQuery
+{
+    public int Size { get; set; }
+}
+
 public class ShopOptions
 {
     public int PageSize { get; set; }

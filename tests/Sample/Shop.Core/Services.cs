@@ -7,6 +7,7 @@ namespace Shop.Core;
 public interface IBookService
 {
     Task<Book?> GetAsync(int id);
+    Task<bool> ExistsAsync(int id);
     Task<List<BookDto>> ListAsync();
     Task<BookDto> CreateAsync(CreateBookRequest request);
 }
@@ -18,6 +19,8 @@ public class BookService : IBookService
     public BookService(IRepository<Book> repo) => _repo = repo;
 
     public Task<Book?> GetAsync(int id) => _repo.FindAsync(id);
+
+    public Task<bool> ExistsAsync(int id) => Task.FromResult(_repo.Query().Any(b => b.Id == id));
 
     public Task<List<BookDto>> ListAsync() =>
         Task.FromResult(_repo.Query().Select(b => new BookDto { Id = b.Id, Title = b.Title }).ToList());

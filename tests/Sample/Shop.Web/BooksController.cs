@@ -90,6 +90,13 @@ public class BooksController : ControllerBase
     [ProducesResponseType<BookDto>(200)]
     public async Task<IActionResult> Details(int id) => Ok(await _mediator.Send(new GetBookQuery(id)));
 
+    [HttpPost("~/shelves/{id:int?}")]
+    public async Task<IActionResult> Shelf(int? id, [FromBody] ShelfQuery? query)
+    {
+        if (!await _books.ExistsAsync(id ?? 1)) return NotFound();
+        return Ok(ToPage(await _books.ListAsync(), query?.Size ?? 10));
+    }
+
     [HttpPut("{id:int}")]
     public IActionResult Update(int id, CreateBookRequest request, BookDto previous, string? note) => NoContent();
 
@@ -107,4 +114,6 @@ public class BooksController : ControllerBase
                 return NoContent();
         }
     }
+
+    private static Page<BookDto> ToPage(List<BookDto> items, int size) => new() { Items = items.Take(size).ToList(), Size = size };
 }
