@@ -52,9 +52,8 @@ public sealed class SymbolIndex
             }
             else if (member is INamedTypeSymbol type)
             {
-                // Only types declared in source are kept; types from referenced assemblies are
-                // excluded.
-                // Nested types are collected at every depth below a source type.
+                // Only types declared in source are kept, with their nested types at every depth;
+                // types from referenced assemblies are excluded.
                 if (!type.DeclaringSyntaxReferences.IsEmpty)
                 {
                     result.Add(type);
