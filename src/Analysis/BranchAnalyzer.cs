@@ -177,7 +177,7 @@ public static class BranchAnalyzer
                 // A bare "catch" or "catch { }" has no declaration and is reported as
                 // System.Exception. An unresolved type gives null here, which is stored as-is.
                 var typeName = clause.Declaration is null
-                    ? "System.Exception"
+                    ? WellKnownSymbols.SystemException
                     : _model.GetTypeInfo(clause.Declaration.Type).Type?.ToDisplayString();
 
                 _result.Branches.Add(new BranchNode
@@ -407,8 +407,8 @@ public static class BranchAnalyzer
             // / TypedResults.* both resolve here.
             // The helper must be declared on ControllerBase or Controller themselves, so a
             // controller's own methods, such as a private mapper, are not taken for responses.
-            var isControllerBase = containing.ToDisplayString() is "Microsoft.AspNetCore.Mvc.ControllerBase" or "Microsoft.AspNetCore.Mvc.Controller";
-            var isMinimalResultsStatic = containing.ToDisplayString() is "Microsoft.AspNetCore.Http.Results" or "Microsoft.AspNetCore.Http.TypedResults";
+            var isControllerBase = containing.ToDisplayString() is WellKnownSymbols.ControllerBase or WellKnownSymbols.Controller;
+            var isMinimalResultsStatic = containing.ToDisplayString() is WellKnownSymbols.ResultsStaticClass or WellKnownSymbols.TypedResultsStaticClass;
             if (!isControllerBase && !isMinimalResultsStatic)
             {
                 return null;

@@ -17,12 +17,12 @@ public static class ControllerAnalyzer
     {
         discoveredVia = string.Empty;
         if (type.TypeKind != TypeKind.Class) return false;
-        if (AttributeHelpers.HasAttribute(type, "Microsoft.AspNetCore.Mvc.NonControllerAttribute")) return false;
+        if (AttributeHelpers.HasAttribute(type, WellKnownSymbols.NonControllerAttribute)) return false;
 
-        bool derivesFromController = AttributeHelpers.IsOrDerivesFrom(type, "Microsoft.AspNetCore.Mvc.ControllerBase") ||
-                                     AttributeHelpers.IsOrDerivesFrom(type, "Microsoft.AspNetCore.Mvc.Controller");
-        bool hasControllerAttribute = AttributeHelpers.HasAttribute(type, "Microsoft.AspNetCore.Mvc.ApiControllerAttribute") ||
-                                      AttributeHelpers.HasAttribute(type, "Microsoft.AspNetCore.Mvc.ControllerAttribute");
+        bool derivesFromController = AttributeHelpers.IsOrDerivesFrom(type, WellKnownSymbols.ControllerBase) ||
+                                     AttributeHelpers.IsOrDerivesFrom(type, WellKnownSymbols.Controller);
+        bool hasControllerAttribute = AttributeHelpers.HasAttribute(type, WellKnownSymbols.ApiControllerAttribute) ||
+                                      AttributeHelpers.HasAttribute(type, WellKnownSymbols.ControllerAttribute);
 
         if (!derivesFromController && !hasControllerAttribute) return false;
         if (type.IsAbstract) return false; // abstract base controllers aren't actionable
@@ -58,11 +58,11 @@ public static class ControllerAnalyzer
             FilePath = controllerType.DeclaringSyntaxReferences.FirstOrDefault()?.SyntaxTree.FilePath,
             BaseType = controllerType.BaseType?.ToDisplayString(),
             DiscoveredVia = discoveredVia,
-            IsApiController = AttributeHelpers.HasAttribute(controllerType, "Microsoft.AspNetCore.Mvc.ApiControllerAttribute"),
+            IsApiController = AttributeHelpers.HasAttribute(controllerType, WellKnownSymbols.ApiControllerAttribute),
             Authorization = ExtractAuthorization(controllerType)
         };
 
-        var routeAttr = AttributeHelpers.GetAttribute(controllerType, "Microsoft.AspNetCore.Mvc.RouteAttribute");
+        var routeAttr = AttributeHelpers.GetAttribute(controllerType, WellKnownSymbols.RouteAttribute);
         controller.RoutePrefix = routeAttr is not null ? AttributeHelpers.GetFirstLiteralStringArg(routeAttr) : null;
 
         // Only the constructor dependencies are kept here; DiscoverServices below reruns the same
@@ -78,7 +78,7 @@ public static class ControllerAnalyzer
             if (method.MethodKind != MethodKind.Ordinary) continue;
             if (method.DeclaredAccessibility != Accessibility.Public) continue;
             if (method.IsStatic) continue;
-            if (AttributeHelpers.HasAttribute(method, "Microsoft.AspNetCore.Mvc.NonActionAttribute")) continue;
+            if (AttributeHelpers.HasAttribute(method, WellKnownSymbols.NonActionAttribute)) continue;
 
             // Actions without source syntax, such as those from referenced assemblies, are skipped
             // because the body analysis needs syntax.
@@ -140,13 +140,13 @@ public static class ControllerAnalyzer
                 var route = AttributeHelpers.GetFirstLiteralStringArg(attr);
                 if (route is not null) actionRouteTemplate = route;
             }
-            else if (name == "Microsoft.AspNetCore.Mvc.AcceptVerbsAttribute")
+            else if (name == WellKnownSymbols.AcceptVerbsAttribute)
             {
                 httpMethods.AddRange(AttributeHelpers.GetLiteralStringArrayArg(attr, 0).Select(v => v.ToUpperInvariant()));
                 var namedRoute = AttributeHelpers.GetNamedLiteralStringArg(attr, "Route");
                 if (namedRoute is not null) actionRouteTemplate = namedRoute;
             }
-            else if (name == "Microsoft.AspNetCore.Mvc.RouteAttribute" && actionRouteTemplate is null)
+            else if (name == WellKnownSymbols.RouteAttribute && actionRouteTemplate is null)
             {
                 actionRouteTemplate = AttributeHelpers.GetFirstLiteralStringArg(attr);
             }
@@ -183,7 +183,7 @@ public static class ControllerAnalyzer
         action.BodyParameter = parameterResult.BodyParameter;
         action.OtherParameters = parameterResult.OtherParameters;
 
-        foreach (var attr in AttributeHelpers.GetAttributes(method, "Microsoft.AspNetCore.Mvc.ProducesResponseTypeAttribute"))
+        foreach (var attr in AttributeHelpers.GetAttributes(method, WellKnownSymbols.ProducesResponseTypeAttribute))
         {
             // The (int) form carries the status first; the (Type, int) form carries it second.
             var statusCode = AttributeHelpers.GetFirstLiteralIntArg(attr)
@@ -280,7 +280,7 @@ public static class ControllerAnalyzer
             AuthenticationSchemes = inherited is null ? [] : [..inherited.AuthenticationSchemes]
         };
 
-        foreach (var attr in AttributeHelpers.GetAttributes(symbol, "Microsoft.AspNetCore.Authorization.AuthorizeAttribute"))
+        foreach (var attr in AttributeHelpers.GetAttributes(symbol, WellKnownSymbols.AuthorizeAttribute))
         {
             info.RequiresAuthorization = true;
 
@@ -300,7 +300,7 @@ public static class ControllerAnalyzer
 
         // AllowAnonymous overrides any Authorize on the same symbol or inherited from the
         // controller, but the collected policies and roles are kept.
-        if (inherited?.AllowAnonymous == true || AttributeHelpers.HasAttribute(symbol, "Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute"))
+        if (inherited?.AllowAnonymous == true || AttributeHelpers.HasAttribute(symbol, WellKnownSymbols.AllowAnonymousAttribute))
         {
             info.AllowAnonymous = true;
             info.RequiresAuthorization = false;

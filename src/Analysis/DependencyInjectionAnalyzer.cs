@@ -35,8 +35,8 @@ public static class DependencyInjectionAnalyzer
                 var receiver = semanticModel.GetTypeInfo(memberAccess.Expression).Type;
                 // Accepts either the interface itself as the static receiver type or any type that
                 // implements it.
-                if (!AttributeHelpers.ImplementsInterface(receiver, "Microsoft.Extensions.DependencyInjection.IServiceCollection") &&
-                    receiver?.ToDisplayString() != "Microsoft.Extensions.DependencyInjection.IServiceCollection")
+                if (!AttributeHelpers.ImplementsInterface(receiver, WellKnownSymbols.IServiceCollection) &&
+                    receiver?.ToDisplayString() != WellKnownSymbols.IServiceCollection)
                     continue;
 
                 string location = $"{syntaxTree.FilePath}:{invocation.GetLocation().GetLineSpan().StartLinePosition.Line + 1}";

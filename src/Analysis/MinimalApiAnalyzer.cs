@@ -58,8 +58,8 @@ public static class MinimalApiAnalyzer
                 var receiverType = semanticModel.GetTypeInfo(memberAccess.Expression).Type;
                 // The direct display-name comparison covers a receiver typed as the interface
                 // itself, which does not list itself among the interfaces it implements.
-                if (!AttributeHelpers.ImplementsInterface(receiverType, "Microsoft.AspNetCore.Routing.IEndpointRouteBuilder") &&
-                    receiverType?.ToDisplayString() != "Microsoft.AspNetCore.Routing.IEndpointRouteBuilder")
+                if (!AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.IEndpointRouteBuilder) &&
+                    receiverType?.ToDisplayString() != WellKnownSymbols.IEndpointRouteBuilder)
                 {
                     continue;
                 }

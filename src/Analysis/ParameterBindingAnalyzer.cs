@@ -128,34 +128,34 @@ public static class ParameterBindingAnalyzer
 
     private static string? GetExplicitSource(IParameterSymbol parameter)
     {
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromRouteAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromRouteAttribute))
         {
             return "route";
         }
 
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromQueryAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromQueryAttribute))
         {
             return "query";
         }
 
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromHeaderAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromHeaderAttribute))
         {
             return "header";
         }
 
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromBodyAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromBodyAttribute))
         {
             return "body";
         }
 
         // Form data is reported as a body binding, so it cannot be told apart from [FromBody] in
         // the output.
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromFormAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromFormAttribute))
         {
             return "body";
         }
 
-        if (AttributeHelpers.HasAttribute(parameter, "Microsoft.AspNetCore.Mvc.FromServicesAttribute"))
+        if (AttributeHelpers.HasAttribute(parameter, WellKnownSymbols.FromServicesAttribute))
         {
             return "services";
         }

@@ -62,10 +62,10 @@ public static class DatabaseFlowAnalyzer
                     if (receiverType is null) continue;
 
                     bool isDbSet =
-                        IsConstructedFrom(receiverType, "Microsoft.EntityFrameworkCore.DbSet`1");
+                        IsConstructedFrom(receiverType, WellKnownSymbols.DbSetOfT);
 
                     bool isDbContext =
-                        AttributeHelpers.IsOrDerivesFrom(receiverType, "Microsoft.EntityFrameworkCore.DbContext");
+                        AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.DbContext);
 
                     // This type check keeps same-named user methods such as repo.Find out of the
                     // results.

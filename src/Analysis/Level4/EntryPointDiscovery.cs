@@ -37,7 +37,7 @@ public static class EntryPointDiscovery
                 if (member.MethodKind != MethodKind.Ordinary) continue;
                 if (member.DeclaredAccessibility != Accessibility.Public) continue;
                 if (member.IsStatic) continue;
-                if (AttributeHelpers.HasAttribute(member, "Microsoft.AspNetCore.Mvc.NonActionAttribute")) continue;
+                if (AttributeHelpers.HasAttribute(member, WellKnownSymbols.NonActionAttribute)) continue;
 
                 // Confirm we can extract a real syntax node — alias / synthesised symbols fail here.
                 if (member.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax() is not MethodDeclarationSyntax)
@@ -73,8 +73,8 @@ public static class EntryPointDiscovery
 
                 var receiverType = model.GetTypeInfo(memberAccess.Expression).Type;
                 bool isEndpointBuilder =
-                    AttributeHelpers.ImplementsInterface(receiverType, "Microsoft.AspNetCore.Routing.IEndpointRouteBuilder")
-                    || receiverType?.ToDisplayString() == "Microsoft.AspNetCore.Routing.IEndpointRouteBuilder";
+                    AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.IEndpointRouteBuilder)
+                    || receiverType?.ToDisplayString() == WellKnownSymbols.IEndpointRouteBuilder;
                 if (!isEndpointBuilder) continue;
 
                 var args = invocation.ArgumentList.Arguments;

@@ -43,7 +43,7 @@ public static class PipelineAnalyzer
         foreach (var type in index.AllTypes)
         {
             if (type.TypeKind != TypeKind.Class || type.IsAbstract) continue;
-            if (!AttributeHelpers.ImplementsInterface(type, "Microsoft.AspNetCore.Http.IMiddleware")) continue;
+            if (!AttributeHelpers.ImplementsInterface(type, WellKnownSymbols.IMiddleware)) continue;
 
             section.Middleware.Add(new PipelineComponent
             {
@@ -60,12 +60,12 @@ public static class PipelineAnalyzer
     {
         var filterInterfaces = new[]
         {
-            ("Microsoft.AspNetCore.Mvc.Filters.IActionFilter", "action-filter"),
-            ("Microsoft.AspNetCore.Mvc.Filters.IAsyncActionFilter", "action-filter"),
-            ("Microsoft.AspNetCore.Mvc.Filters.IAuthorizationFilter", "authorization-filter"),
-            ("Microsoft.AspNetCore.Mvc.Filters.IAsyncAuthorizationFilter", "authorization-filter"),
-            ("Microsoft.AspNetCore.Mvc.Filters.IExceptionFilter", "exception-filter"),
-            ("Microsoft.AspNetCore.Mvc.Filters.IAsyncExceptionFilter", "exception-filter")
+            (WellKnownSymbols.IActionFilter, "action-filter"),
+            (WellKnownSymbols.IAsyncActionFilter, "action-filter"),
+            (WellKnownSymbols.IAuthorizationFilter, "authorization-filter"),
+            (WellKnownSymbols.IAsyncAuthorizationFilter, "authorization-filter"),
+            (WellKnownSymbols.IExceptionFilter, "exception-filter"),
+            (WellKnownSymbols.IAsyncExceptionFilter, "exception-filter")
         };
 
         var recordedTypes = new HashSet<INamedTypeSymbol>(SymbolEqualityComparer.Default);
@@ -121,8 +121,8 @@ public static class PipelineAnalyzer
                 var receiverType = model.GetTypeInfo(memberAccess.Expression).Type;
                 // The receiver must be IApplicationBuilder itself or implement it; a null receiver
                 // type fails both checks and is skipped.
-                if (!AttributeHelpers.ImplementsInterface(receiverType, "Microsoft.AspNetCore.Builder.IApplicationBuilder") &&
-                    receiverType?.ToDisplayString() != "Microsoft.AspNetCore.Builder.IApplicationBuilder")
+                if (!AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.IApplicationBuilder) &&
+                    receiverType?.ToDisplayString() != WellKnownSymbols.IApplicationBuilder)
                     continue;
 
                 string? middlewareTypeName = null;
@@ -178,8 +178,8 @@ public static class PipelineAnalyzer
 
             // Derived attribute classes count too, so custom subclasses of ServiceFilter or
             // TypeFilter are found.
-            var isServiceFilter = AttributeHelpers.IsOrDerivesFrom(attribute.AttributeClass, "Microsoft.AspNetCore.Mvc.ServiceFilterAttribute");
-            var isTypeFilter = AttributeHelpers.IsOrDerivesFrom(attribute.AttributeClass, "Microsoft.AspNetCore.Mvc.TypeFilterAttribute");
+            var isServiceFilter = AttributeHelpers.IsOrDerivesFrom(attribute.AttributeClass, WellKnownSymbols.ServiceFilterAttribute);
+            var isTypeFilter = AttributeHelpers.IsOrDerivesFrom(attribute.AttributeClass, WellKnownSymbols.TypeFilterAttribute);
             if (!isServiceFilter && !isTypeFilter) continue;
 
             string? filterTypeName = null;

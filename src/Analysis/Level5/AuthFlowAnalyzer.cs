@@ -75,8 +75,8 @@ public static class AuthFlowAnalyzer
                     var receiverType = model.GetTypeInfo(memberAccess.Expression).Type;
                     // Derived types such as a ClaimsPrincipal subclass also match; the
                     // display-name check covers the exact type.
-                    bool isClaimsPrincipal = receiverType != null && (AttributeHelpers.IsOrDerivesFrom(receiverType, "System.Security.Claims.ClaimsPrincipal")
-                                              || receiverType.ToDisplayString() == "System.Security.Claims.ClaimsPrincipal");
+                    bool isClaimsPrincipal = receiverType != null && (AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.ClaimsPrincipal)
+                                              || receiverType.ToDisplayString() == WellKnownSymbols.ClaimsPrincipal);
                     if (!isClaimsPrincipal) continue;
 
                     // FindAll is grouped under "find-first" alongside FindFirst; unlisted members

@@ -73,8 +73,8 @@ public static class ConfigDependencyAnalyzer
                     // itself, since an interface is not counted as implementing itself. Without
                     // it, the most common injected shape would be skipped.
                     if (!AttributeHelpers.ImplementsInterface(receiverType,
-                            "Microsoft.Extensions.Configuration.IConfiguration")
-                        && receiverType.ToDisplayString() != "Microsoft.Extensions.Configuration.IConfiguration")
+                            WellKnownSymbols.IConfiguration)
+                        && receiverType.ToDisplayString() != WellKnownSymbols.IConfiguration)
                         continue;
 
                     // The indexer is only read when at least one argument is present, and only the
@@ -110,8 +110,8 @@ public static class ConfigDependencyAnalyzer
                         var receiverType = semanticModel.GetTypeInfo(memberAccess.Expression).Type;
                         if (receiverType is null) continue;
                         if (!AttributeHelpers.ImplementsInterface(receiverType,
-                                "Microsoft.Extensions.Configuration.IConfiguration")
-                            && receiverType.ToDisplayString() != "Microsoft.Extensions.Configuration.IConfiguration")
+                                WellKnownSymbols.IConfiguration)
+                            && receiverType.ToDisplayString() != WellKnownSymbols.IConfiguration)
                             continue;
                         if (invocation.ArgumentList.Arguments.Count == 0) continue;
 

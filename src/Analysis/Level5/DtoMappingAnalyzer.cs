@@ -220,8 +220,8 @@ public static class DtoMappingAnalyzer
             var receiverType = model.GetTypeInfo(ma.Expression).Type;
             // The condition parses as `null || (!implements && name != IMapper)`, so the call is
             // kept when the receiver either is IMapper itself or implements it.
-            if (receiverType is null || !AttributeHelpers.ImplementsInterface(receiverType, "AutoMapper.IMapper")
-                && receiverType?.ToDisplayString() != "AutoMapper.IMapper")
+            if (receiverType is null || !AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.AutoMapperIMapper)
+                && receiverType?.ToDisplayString() != WellKnownSymbols.AutoMapperIMapper)
             {
                 continue;
             }

@@ -50,12 +50,12 @@ public static class EventFlowAnalyzer
                     // Both checks are needed because the receiver may be typed as the interface
                     // itself or as a class implementing it.
                     var isMediatR =
-                        AttributeHelpers.IsOrDerivesFrom(receiverType, "MediatR.ISender") ||
-                        AttributeHelpers.IsOrDerivesFrom(receiverType, "MediatR.IMediator") ||
-                        AttributeHelpers.IsOrDerivesFrom(receiverType, "MediatR.IPublisher") ||
-                        AttributeHelpers.ImplementsInterface(receiverType, "MediatR.ISender") ||
-                        AttributeHelpers.ImplementsInterface(receiverType, "MediatR.IMediator") ||
-                        AttributeHelpers.ImplementsInterface(receiverType, "MediatR.IPublisher");
+                        AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.MediatRSender) ||
+                        AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.MediatRMediator) ||
+                        AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.MediatRPublisher) ||
+                        AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.MediatRSender) ||
+                        AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.MediatRMediator) ||
+                        AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.MediatRPublisher);
 
                     if (!isMediatR)
                         continue;

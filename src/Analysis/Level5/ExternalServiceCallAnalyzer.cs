@@ -135,13 +135,13 @@ public static class ExternalServiceCallAnalyzer
                     var receiverType = model.GetTypeInfo(memberAccess.Expression).Type;
 
                     var isHttpClientInstance = receiverType is not null
-                        && AttributeHelpers.IsOrDerivesFrom(receiverType, "System.Net.Http.HttpClient");
+                        && AttributeHelpers.IsOrDerivesFrom(receiverType, WellKnownSymbols.HttpClient);
                     // The exact-name check covers a receiver typed as the interface itself, which
                     // the implements check on that type may not include.
                     var isHttpClientFactory = methodName == "CreateClient"
                         && receiverType is not null
-                        && (AttributeHelpers.ImplementsInterface(receiverType, "System.Net.Http.IHttpClientFactory")
-                            || receiverType.ToDisplayString() == "System.Net.Http.IHttpClientFactory");
+                        && (AttributeHelpers.ImplementsInterface(receiverType, WellKnownSymbols.IHttpClientFactory)
+                            || receiverType.ToDisplayString() == WellKnownSymbols.IHttpClientFactory);
 
                     if (!isHttpClientInstance && !isHttpClientFactory)
                     {
