@@ -317,7 +317,7 @@ public static class BranchAnalyzer
             // into it triggers classification too.
             if (containingType is not null && _classifiedContainingTypes.Add(containingType))
             {
-                var (auth, services, repos, subClassifications) = ServiceAnalyzer.AnalyzeConstructorDependencies(containingType, _allCompilations);
+                var (_, services, repos, subClassifications) = ServiceAnalyzer.AnalyzeConstructorDependencies(containingType, _allCompilations);
                 // Merging mutates the shared classification map, so invocations visited after this
                 // point may classify differently than ones visited earlier in the same method.
                 _classifications.MergeFrom(subClassifications);
@@ -327,8 +327,8 @@ public static class BranchAnalyzer
 
             // A semantic model is built for the callee's tree, since the caller's model cannot
             // bind nodes from another tree.
-            var tree_SemanticModel = _model.Compilation.GetSemanticModel(tree);
-            var inner = new Walker(tree_SemanticModel, _classifications, _result, _visitedMethods, _classifiedContainingTypes, _allCompilations, _depth + 1);
+            var calleeModel = _model.Compilation.GetSemanticModel(tree);
+            var inner = new Walker(calleeModel, _classifications, _result, _visitedMethods, _classifiedContainingTypes, _allCompilations, _depth + 1);
             inner.Visit(body);
         }
 

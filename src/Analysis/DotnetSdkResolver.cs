@@ -305,8 +305,7 @@ public static class DotnetSdkResolver
         // Stable SDKs (no pre-release suffix) are ordered ahead of prerelease SDKs.
         IEnumerable<InstalledSdk> Candidates() => installed.OrderBy(s => s.IsPreRelease);
 
-        // The name says "major", but the check covers major and minor together.
-        bool SameMajor(InstalledSdk s) => s.Major == requirement.Major && s.Minor == requirement.Minor;
+        bool SameMajorAndMinor(InstalledSdk s) => s.Major == requirement.Major && s.Minor == requirement.Minor;
         // The feature band is the hundreds of the patch number: patch 105 gives band 100 and patch
         // 203 gives band 200.
         var requestedFeatureBand = requirement.Patch / 100 * 100;
@@ -323,7 +322,7 @@ public static class DotnetSdkResolver
                 // Example: a request for 8.0.105 accepts 8.0.105 through 8.0.199 and picks the
                 // highest patch. It never accepts 8.0.2xx.
                 return Candidates()
-                    .Where(s => SameMajor(s) && s.FeatureBand == requestedFeatureBand && s.Patch >= requirement.Patch)
+                    .Where(s => SameMajorAndMinor(s) && s.FeatureBand == requestedFeatureBand && s.Patch >= requirement.Patch)
                     .OrderByDescending(s => s.Patch)
                     .FirstOrDefault();
 
@@ -332,7 +331,7 @@ public static class DotnetSdkResolver
                 // the patch must not be lower: a request for 10.0.405 rejects 10.0.401. Comparing
                 // the whole patch covers both, since a higher band always has a higher patch.
                 return Candidates()
-                    .Where(s => SameMajor(s) && s.Patch >= requirement.Patch)
+                    .Where(s => SameMajorAndMinor(s) && s.Patch >= requirement.Patch)
                     .OrderByDescending(s => s.FeatureBand)
                     .ThenByDescending(s => s.Patch)
                     .FirstOrDefault();
@@ -418,13 +417,13 @@ public static class DotnetSdkResolver
         // setting; only an exact numeric match is accepted.
         if (!string.IsNullOrWhiteSpace(explicitSdkVersionOverride))
         {
-            if (!TryParseSdkVersion(explicitSdkVersionOverride, out var om, out var on, out var op, out _))
+            if (!TryParseSdkVersion(explicitSdkVersionOverride, out var overrideMajor, out var overrideMinor, out var overridePatch, out _))
             {
                 throw new DotnetSdkResolutionException(
                     $"--sdk value '{explicitSdkVersionOverride}' is not a valid SDK version.");
             }
 
-            var exact = installed.FirstOrDefault(s => s.Major == om && s.Minor == on && s.Patch == op);
+            var exact = installed.FirstOrDefault(s => s.Major == overrideMajor && s.Minor == overrideMinor && s.Patch == overridePatch);
             if (exact is null)
             {
                 throw new DotnetSdkResolutionException(

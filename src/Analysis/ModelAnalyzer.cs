@@ -101,13 +101,13 @@ public static class ModelAnalyzer
         {
             if (service.DomainEntityType is not null)
             {
-                var replicaModel = GetOrAdd(service.DomainEntityType);
-                if (replicaModel is not null)
+                var entityModel = GetOrAdd(service.DomainEntityType);
+                if (entityModel is not null)
                 {
                     // Falls back to the first implementation, then to a fixed label when the
                     // service has neither interface nor implementation.
                     var via = service.InterfaceName ?? service.Implementations.FirstOrDefault() ?? "unknown-dependency";
-                    replicaModel.UsedAsRepositoryEntityIn.Add(via);
+                    entityModel.UsedAsRepositoryEntityIn.Add(via);
                 }
             }
         }

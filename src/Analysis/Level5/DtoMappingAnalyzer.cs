@@ -56,8 +56,8 @@ public static class DtoMappingAnalyzer
             {
                 // Only the first declaring reference is used, so for a partial method only that
                 // declaration's tree feeds the semantic model.
-                var compUnit = methodSymbol.DeclaringSyntaxReferences.First().SyntaxTree;
-                var model = compilation.GetSemanticModel(compUnit);
+                var tree = methodSymbol.DeclaringSyntaxReferences.First().SyntaxTree;
+                var model = compilation.GetSemanticModel(tree);
                 var owner = ownerByMethodId.TryGetValue(methodId, out var o) ? o : methodSymbol.ContainingType?.ToDisplayString();
 
                 // The collectors run independently over the same body, so a `new FooDto { ... }`

@@ -70,7 +70,7 @@ public static class ExceptionFlowAnalyzer
             return list;
         }
 
-        void Analyze(string owner, List<string> throwsDirectly, List<string> catchesDirectly, string? filePath)
+        void AnalyzeOwner(string owner, List<string> throwsDirectly, List<string> catchesDirectly, string? filePath)
         {
             var sources = new List<ExceptionSource>();
             if (entryIdsByOwner.TryGetValue(owner, out var entryIds))
@@ -129,7 +129,7 @@ public static class ExceptionFlowAnalyzer
                 var owner = $"{controller.FullyQualifiedName}.{action.Name}";
                 var throws = action.Exceptions.Where(e => e.Kind == "throw" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
                 var catches = action.Exceptions.Where(e => e.Kind == "catch" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
-                Analyze(owner, throws!, catches!, action.FilePath);
+                AnalyzeOwner(owner, throws!, catches!, action.FilePath);
             }
         }
 
@@ -140,7 +140,7 @@ public static class ExceptionFlowAnalyzer
             var owner = $"{endpoint.HttpMethod} {endpoint.Route}";
             var throws = endpoint.Exceptions.Where(e => e.Kind == "throw" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
             var catches = endpoint.Exceptions.Where(e => e.Kind == "catch" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
-            Analyze(owner, throws, catches, endpoint.FilePath);
+            AnalyzeOwner(owner, throws, catches, endpoint.FilePath);
         }
 
         return result;

@@ -177,8 +177,8 @@ public static class ExternalServiceCallAnalyzer
                     var httpMethod = isHttpClientFactory ? null : InferVerb(methodName);
 
                     // Resolve the target method symbol for evidence purposes.
-                    var interfaceOp = model.GetSymbolInfo(invocation);
-                    var targetMethod = interfaceOp.Symbol as IMethodSymbol;
+                    var symbolInfo = model.GetSymbolInfo(invocation);
+                    var targetMethod = symbolInfo.Symbol as IMethodSymbol;
                     var targetSymbol = targetMethod?.ToDisplayString();
 
                     findings.Add(new ExternalServiceCallEntry
