@@ -76,8 +76,6 @@ public static class ProjectAnalyzer
         {
             var endpointServices = new List<ServiceNode>();
             var endpointRepositories = new List<ServiceNode>();
-            // This step must run after the controller loop, because it reads the classifications
-            // that loop filled in.
             payload.Endpoints = MinimalApiAnalyzer.DiscoverEndpoints(
                 loaded.Compilation, loaded.AllCompilations, classificationsFromRoutes,
                 endpointServices, endpointRepositories, payload.Diagnostics);

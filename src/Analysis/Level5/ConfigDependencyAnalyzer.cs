@@ -6,23 +6,23 @@ using RoslynAstCli.Model;
 namespace RoslynAstCli.Analysis.Level5;
 
 /// <summary>
-/// Level 5 configuration-dependency analyzer. Mirrors HttpFlowAnalyzer and
-/// DatabaseFlowAnalyzer: walks reachable method bodies (PREVIEWS Pattern 2-G)
+/// Level 5 configuration-dependency analyzer. Mirrors ExternalServiceCallAnalyzer and
+/// DatabaseFlowAnalyzer: walks reachable method bodies
 /// and emits one ConfigDependencyEntry per detected access in four shapes.
 ///
-/// (a) IConfiguration["KEY"] element access (Pattern 6 strategy B per D-04).
+/// (a) IConfiguration["KEY"] element access.
 ///     Receiver type implements IConfiguration. Key recovered via
 ///     GetConstantValue. Non-constant keys emit Evidence.Unresolved("non-literal-key").
 ///
-/// (b) IConfiguration.GetSection("KEY") invocation (D-04, Research Pitfall 5).
+/// (b) IConfiguration.GetSection("KEY") invocation.
 ///     Returns IConfigurationSection; nested IConfigurationSection["SubKey"]
 ///     emits a SECOND independent ConfigDependencyEntry (no parent linkage).
 ///
-/// (c) Environment.GetEnvironmentVariable("KEY") invocation (D-06).
+/// (c) Environment.GetEnvironmentVariable("KEY") invocation.
 ///     Resolved by type-qualified callee identity. NOT symbol-string substring match.
 ///
-/// (d) IOptions&lt;T&gt; / IOptionsSnapshot&lt;T&gt; / IOptionsMonitor&lt;T&gt; constructor parameters
-///     (per Research Pitfall 1). Collected from controller constructor parameters
+/// (d) IOptions&lt;T&gt; / IOptionsSnapshot&lt;T&gt; / IOptionsMonitor&lt;T&gt; constructor parameters.
+///     Collected from controller constructor parameters
 ///     across all controllers; result is independent of reachability.
 /// </summary>
 public static class ConfigDependencyAnalyzer
