@@ -110,7 +110,7 @@ public static class AttributeHelpers
             return null;
 
         var arg = attr.ConstructorArguments[0];
-        return arg.Kind == TypedConstantKind.Primitive && arg.Value is int i ? i : (int?)null;
+        return arg.Kind == TypedConstantKind.Primitive && arg.Value is int i ? i : null;
     }
 
     public static List<string> GetLiteralStringArrayArg(AttributeData attr, int constructorIndex)

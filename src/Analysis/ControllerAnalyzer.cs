@@ -212,7 +212,7 @@ public static class ControllerAnalyzer
         {
             MethodAnalysisResult analysis = BranchAnalyzer.Analyze(syntaxForAnalysis, semanticModel, classificationMap, allCompilations);
             action.Invocations = analysis.Invocations;
-            action.Branches = analysis.Branches.Cast<BranchNode>().ToList();
+            action.Branches = analysis.Branches.ToList();
             action.Exceptions = analysis.Exceptions;
             action.ServiceBranches = analysis.ServiceBranches;
             action.DiscoveredServices = analysis.DiscoveredServices;

@@ -3,7 +3,6 @@ using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using RoslynAstCli.Logging;
 using RoslynAstCli.Model;
-using System.Runtime.CompilerServices;
 
 namespace RoslynAstCli.Analysis;
 
@@ -228,7 +227,7 @@ public static class MinimalApiAnalyzer
                 : semanticModel;
             var analysis = BranchAnalyzer.Analyze(bodySyntax, bodySemanticModel, classificationMap, allCompilations);
             node.Invocations = analysis.Invocations;
-            node.Branches = analysis.Branches.Cast<BranchNode>().ToList();
+            node.Branches = analysis.Branches.ToList();
             node.ResponseTypes = analysis.InferredResponses;
             node.Exceptions = analysis.Exceptions;
             node.ServiceBranches = analysis.ServiceBranches;

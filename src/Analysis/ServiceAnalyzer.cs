@@ -266,11 +266,9 @@ public static class ServiceAnalyzer
         List<string> implementationNames,
         List<INamedTypeSymbol> allTypes)
     {
-        const string efDbContext = WellKnownSymbols.DbContext;
-
         // A DbContext injected directly, or a class derived from it, is classified as a repository
         // without looking at any implementation.
-        if (AttributeHelpers.IsOrDerivesFrom(dependencyType, efDbContext))
+        if (AttributeHelpers.IsOrDerivesFrom(dependencyType, WellKnownSymbols.DbContext))
         {
             return ("repository", "dependency type itself derives from Microsoft.EntityFrameworkCore.DbContext");
         }
@@ -291,7 +289,7 @@ public static class ServiceAnalyzer
                 foreach (var implParam in implCtor.Parameters)
                 {
                     if (implParam.Type is INamedTypeSymbol namedImplParam &&
-                        AttributeHelpers.IsOrDerivesFrom(namedImplParam, efDbContext))
+                        AttributeHelpers.IsOrDerivesFrom(namedImplParam, WellKnownSymbols.DbContext))
                     {
                         return ("repository", $"implementation '{implName}' has a constructor dependency on a DbContext-derived type ('{namedImplParam.ToDisplayString()}')");
                     }
@@ -304,7 +302,7 @@ public static class ServiceAnalyzer
             foreach (var field in implSymbol.GetMembers().OfType<IFieldSymbol>())
             {
                 if (field.Type is INamedTypeSymbol fieldType &&
-                    AttributeHelpers.IsOrDerivesFrom(fieldType, efDbContext))
+                    AttributeHelpers.IsOrDerivesFrom(fieldType, WellKnownSymbols.DbContext))
                 {
                     return ("repository", $"implementation '{implName}' has a field of a DbContext-derived type ('{fieldType.ToDisplayString()}')");
                 }

@@ -164,8 +164,8 @@ public static class WorkspaceLoader
             List<string> targetFrameworks;
             // "net8.0; net6.0;" splits into ["net8.0", "net6.0"]; TargetFrameworks takes
             // precedence over TargetFramework when both exist.
-            if (!string.IsNullOrWhiteSpace(tfs)) targetFrameworks = tfs!.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-            else if (!string.IsNullOrWhiteSpace(tf)) targetFrameworks = new List<string> { tf! };
+            if (!string.IsNullOrWhiteSpace(tfs)) targetFrameworks = tfs.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            else if (!string.IsNullOrWhiteSpace(tf)) targetFrameworks = new List<string> { tf };
             else targetFrameworks = new List<string>();
 
             var sdk = root.Sdk;

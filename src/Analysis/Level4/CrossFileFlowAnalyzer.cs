@@ -40,8 +40,8 @@ public static class CrossFileFlowAnalyzer
                             "calls",
                             inv.LineNumber is int l ? $"{action.FilePath}:{l}" : action.FilePath,
                             EvidenceInfo.Symbol("high"),
-                            ref edges,
-                            ref seen,
+                            edges,
+                            seen,
                             index);
                     }
                 }
@@ -62,8 +62,8 @@ public static class CrossFileFlowAnalyzer
                         "calls",
                         inv.LineNumber is int l ? $"{endpoint.FilePath}:{l}" : endpoint.FilePath,
                         EvidenceInfo.Symbol("high"),
-                        ref edges,
-                        ref seen,
+                        edges,
+                        seen,
                         index);
                 }
             }
@@ -84,8 +84,8 @@ public static class CrossFileFlowAnalyzer
                         "injects",
                         controller.FilePath,
                         EvidenceInfo.Symbol("high"),
-                        ref edges,
-                        ref seen,
+                        edges,
+                        seen,
                         index);
                 }
             }
@@ -105,8 +105,8 @@ public static class CrossFileFlowAnalyzer
                     "implements",
                     node.FilePath,
                     EvidenceInfo.Symbol("high"),
-                    ref edges,
-                    ref seen,
+                    edges,
+                    seen,
                     index);
             }
         }
@@ -122,8 +122,8 @@ public static class CrossFileFlowAnalyzer
                 "persists-via",
                 db.FilePath is not null && db.LineNumber is int l ? $"{db.FilePath}:{l}" : db.FilePath,
                 EvidenceInfo.Symbol("high"),
-                ref edges,
-                ref seen,
+                edges,
+                seen,
                 index);
         }
 
@@ -159,8 +159,8 @@ public static class CrossFileFlowAnalyzer
         string relationship,
         string? sourceLocation,
         EvidenceInfo evidence,
-        ref List<CrossFileFlowEdge> edges,
-        ref HashSet<(string, string, string)> seen,
+        List<CrossFileFlowEdge> edges,
+        HashSet<(string, string, string)> seen,
         SymbolIndex index)
     {
         // Source is non-nullable but still checked.

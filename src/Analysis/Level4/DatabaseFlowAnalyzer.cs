@@ -104,10 +104,9 @@ public static class DatabaseFlowAnalyzer
         var original = type.OriginalDefinition;
         // Compares "namespace.MetadataName", where MetadataName carries the arity suffix, so
         // "DbSet`1" matches any DbSet<T> while a non-generic DbSet would not.
-        var matchesName = original.ContainingNamespace is { IsGlobalNamespace: false } ns
+        return original.ContainingNamespace is { IsGlobalNamespace: false } ns
             ? $"{ns.ToDisplayString()}.{original.MetadataName}" == openGenericMetadataName
             : original.MetadataName == openGenericMetadataName;
-        return matchesName;
     }
 
     internal static Dictionary<string, string> InvertOwnerMap(Dictionary<string, List<string>> entryMethodIdsByOwner)

@@ -141,7 +141,7 @@ public static class PipelineAnalyzer
                 {
                     Kind = "middleware-registration",
                     TypeName = middlewareTypeName ?? $"({memberAccess.Name.Identifier.Text} delegate)",
-                    FilePath = (string?)tree.FilePath,
+                    FilePath = tree.FilePath,
                     LineNumber = invocation.GetLocation().GetLineSpan().StartLinePosition.Line + 1,
                     Evidence = EvidenceInfo.Symbol("high")
                 });

@@ -107,7 +107,7 @@ public static class ValidationFlowAnalyzer
 
                     result.Add(new ValidationFlowEntry
                     {
-                        Owner = model.FullyQualifiedName!,
+                        Owner = model.FullyQualifiedName,
                         Kind = "validation-attribute",
                         Detail = $"{property.Name}: [{attrClass.Name}]",
                         FilePath = model.FilePath,

@@ -129,7 +129,7 @@ public static class ExceptionFlowAnalyzer
                 var owner = $"{controller.FullyQualifiedName}.{action.Name}";
                 var throws = action.Exceptions.Where(e => e.Kind == "throw" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
                 var catches = action.Exceptions.Where(e => e.Kind == "catch" && e.ExceptionType is not null).Select(e => e.ExceptionType!).Distinct().ToList();
-                AnalyzeOwner(owner, throws!, catches!, action.FilePath);
+                AnalyzeOwner(owner, throws, catches, action.FilePath);
             }
         }
 

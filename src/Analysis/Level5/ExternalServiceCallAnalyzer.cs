@@ -1,5 +1,4 @@
 using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using RoslynAstCli.Analysis.Level4;
 using RoslynAstCli.Model;
@@ -90,7 +89,7 @@ public static class ExternalServiceCallAnalyzer
         // Invert the owner-to-entry-ids map once so we can quickly ask,
         // for any visited method id, which owner it is an entry of.
         // Methods that are not entries fall back to their containing type.
-        var ownerByEntryId = RoslynAstCli.Analysis.Level4.DatabaseFlowAnalyzer.InvertOwnerMap(entryIdsByOwner);
+        var ownerByEntryId = DatabaseFlowAnalyzer.InvertOwnerMap(entryIdsByOwner);
 
         // Methods reached only past the call-graph ceiling or depth bound are absent from this map
         // and never scanned.
@@ -189,7 +188,7 @@ public static class ExternalServiceCallAnalyzer
                         Url = urlLiteral,
                         HttpMethod = httpMethod,
                         FilePath = invocation.SyntaxTree.FilePath,
-                        LineNumber = ((CSharpSyntaxNode)invocation).GetLocation().GetLineSpan().StartLinePosition.Line + 1,
+                        LineNumber = invocation.GetLocation().GetLineSpan().StartLinePosition.Line + 1,
                         Evidence = EvidenceInfo.Symbol("high"),
                     });
                 }
